@@ -48,10 +48,15 @@ namespace Jaltelio.Common.Utils.Logging
             try
             {
                 // The settings-folder copy wins over the program-folder copy; a file that exists
-                // but fails to parse falls through to the next location instead of throwing.
+                // but fails to parse (NLog does not throw by default, it reports that the load
+                // did not succeed) falls through to the next location.
                 if (File.Exists(GetApplicationDataPath()))
                 {
-                    return new XmlLoggingConfiguration(GetApplicationDataPath());
+                    XmlLoggingConfiguration config = new XmlLoggingConfiguration(GetApplicationDataPath());
+                    if (config.InitializeSucceeded == true)
+                    {
+                        return config;
+                    }
                 }
             }
             catch (Exception) { }
@@ -60,7 +65,11 @@ namespace Jaltelio.Common.Utils.Logging
             {
                 if (File.Exists(GetCurrentApplicationFolder()))
                 {
-                    return new XmlLoggingConfiguration(GetCurrentApplicationFolder());
+                    XmlLoggingConfiguration config = new XmlLoggingConfiguration(GetCurrentApplicationFolder());
+                    if (config.InitializeSucceeded == true)
+                    {
+                        return config;
+                    }
                 }
             }
             catch (Exception) { }
