@@ -24,6 +24,11 @@ namespace Jaltelio.Common.Utils.Logging
         private static readonly string CurrentConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Genesis\\");
 
         /// <summary>
+        /// Configuration the loggers use when no config file loads
+        /// </summary>
+        private static readonly LoggingConfiguration FallbackConfig = new LoggingConfiguration();
+
+        /// <summary>
         /// File path for config
         /// </summary>
         public static string GetCurrentApplicationFolder()
@@ -74,8 +79,7 @@ namespace Jaltelio.Common.Utils.Logging
             }
             catch (Exception) { }
 
-            // Null when neither file loads, so every caller that dereferences XmlConfig.Value
-            // throws in that case.
+            // Null when neither file loads; the loggers then use FallbackConfig.
             return null;
         });
 
@@ -120,7 +124,7 @@ namespace Jaltelio.Common.Utils.Logging
         {
             // A new factory per call over the shared configuration, so loggers from different
             // calls do not share a factory instance.
-            LogFactory fac = new LogFactory(XmlConfig.Value);
+            LogFactory fac = new LogFactory(XmlConfig.Value ?? FallbackConfig);
             return fac.GetLogger(name);
         }
 
@@ -129,10 +133,11 @@ namespace Jaltelio.Common.Utils.Logging
         {
             string loggerName = (ident ?? "");
             string loggerRuleName = (ident ?? "");
+            LoggingConfiguration config = XmlConfig.Value ?? FallbackConfig;
 
             //If we add a new logger with parameters that don't exist yet
-            if (XmlConfig.Value.FindTargetByName(loggerName) == null
-           || !XmlConfig.Value.LoggingRules.Any(a => a.LoggerNamePattern.Equals(loggerRuleName)))
+            if (config.FindTargetByName(loggerName) == null
+           || !config.LoggingRules.Any(a => a.LoggerNamePattern.Equals(loggerRuleName)))
             {
                 //Because now we can choose this, we add this if clausule, falling back to 
                 //Meter default
@@ -152,7 +157,7 @@ namespace Jaltelio.Common.Utils.Logging
                 FileTarget auxTarget;
                 // Without a template target a plain file target is built, e.g. ident "3" with
                 // defaults gives "C:\GenesisLog\Meter_Slot3.log".
-                if (XmlConfig.Value.FindTargetByName( baseTarget) == null)
+                if (config.FindTargetByName( baseTarget) == null)
                 {
                     //create log file target with file name
                     FileTarget fileTarget = new FileTarget(loggerName)
@@ -164,7 +169,7 @@ namespace Jaltelio.Common.Utils.Logging
                 else
                 {
                     auxTarget = new FileTarget(loggerName);
-                    Target target = XmlConfig.Value.FindTargetByName(baseTarget);
+                    Target target = config.FindTargetByName(baseTarget);
 
                     // Buffering settings are copied from the template wrapper and the new file
                     // target is wrapped the same way, so the slot buffers like its template.
@@ -181,8 +186,11 @@ namespace Jaltelio.Common.Utils.Logging
                     if(target is FileTarget)
                     {
                         FileTarget fileTarget = (FileTarget)target;
-                        ((FileTarget)auxTarget).FileName = fileTarget.FileName.ToString().Replace("'", "").Replace("BASE", identText + ident.Replace("LedRawData", ""));
-                        ((FileTarget)auxTarget).ArchiveFileName = fileTarget.ArchiveFileName.ToString().Replace("'", "").Replace("BASE", identText + ident.Replace("LedRawData", ""));
+                        ((FileTarget)auxTarget).FileName = fileTarget.FileName.ToString().Replace("'", "").Replace("BASE", identText + loggerName.Replace("LedRawData", ""));
+                        if (fileTarget.ArchiveFileName != null)
+                        {
+                            ((FileTarget)auxTarget).ArchiveFileName = fileTarget.ArchiveFileName.ToString().Replace("'", "").Replace("BASE", identText + loggerName.Replace("LedRawData", ""));
+                        }
                         ((FileTarget)auxTarget).ArchiveAboveSize = fileTarget.ArchiveAboveSize;
                         ((FileTarget)auxTarget).ArchiveDateFormat = fileTarget.ArchiveDateFormat;
                         ((FileTarget)auxTarget).ArchiveEvery = fileTarget.ArchiveEvery;
@@ -224,16 +232,16 @@ namespace Jaltelio.Common.Utils.Logging
                 //add the file target first to NLog
                 if (bTarget!=null)
                 {
-                    XmlConfig.Value.AddTarget(bTarget.Name, bTarget);
+                    config.AddTarget(bTarget.Name, bTarget);
                     myTarget = bTarget;
                 }
                 else
                 {
-                    XmlConfig.Value.AddTarget(auxTarget.Name, auxTarget);
+                    config.AddTarget(auxTarget.Name, auxTarget);
                 }
 
                 //add logging rule for this file target
-                var baseRuleInfo = XmlConfig.Value.LoggingRules.FirstOrDefault(f => f.LoggerNamePattern.Equals(baseRule));
+                var baseRuleInfo = config.LoggingRules.FirstOrDefault(f => f.LoggerNamePattern.Equals(baseRule));
                 LoggingRule lRule;
                 // Without a template rule the slot logs from Debug upward; otherwise it starts at
                 // the template's lowest enabled level.
@@ -250,11 +258,11 @@ namespace Jaltelio.Common.Utils.Logging
 
                 // This changes the shared configuration object, so every factory built on it later
                 // sees the new slot.
-                XmlConfig.Value.LoggingRules.Add(lRule);
+                config.LoggingRules.Add(lRule);
  
 
             }
-            LogFactory fac = new LogFactory(XmlConfig.Value);
+            LogFactory fac = new LogFactory(config);
             return fac.GetLogger(loggerRuleName);
         }
     }

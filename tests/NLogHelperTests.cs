@@ -19,12 +19,22 @@ namespace Jaltelio.Common.Utils.Logging.Tests
         private static XmlLoggingConfiguration Config => NLogHelper.XmlConfig.Value;
 
         [Theory]
-        [InlineData(null, "Meter_Slot1.log")]
-        [InlineData("<nlog><broken", "Meter_Slot1.log")]
-        [InlineData("Settings_BASE", "Settings_Slot1.log")]
-        public void XmlConfigPrefersASettingsFolderCopyThatParses(string settingsCopy, string expectedFile)
+        [InlineData(null, true, "/logs/Meter_Slot1.log")]
+        [InlineData("<nlog><broken", true, "/logs/Meter_Slot1.log")]
+        [InlineData("Settings_BASE", true, "/logs/Settings_Slot1.log")]
+        [InlineData("<nlog><broken", false, @" C:\GenesisLog\Meter_Slot1.log")]
+        public void XmlConfigPrefersASettingsFolderCopyThatParses(string settingsCopy, bool programCopy, string expectedFile)
         {
             string home = Directory.CreateTempSubdirectory().FullName;
+            string program = AppContext.BaseDirectory;
+            if (!programCopy)
+            {
+                program = Directory.CreateTempSubdirectory().FullName;
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "Jaltelio.Common.Utils.Logging*").Append("NLog.dll"))
+                {
+                    File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(program, Path.GetFileName(file)));
+                }
+            }
             if (settingsCopy != null)
             {
                 string settingsDir = Directory.CreateDirectory(Path.Combine(home, "Genesis\\")).FullName;
@@ -34,7 +44,7 @@ namespace Jaltelio.Common.Utils.Logging.Tests
             }
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
-                ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Jaltelio.Common.Utils.Logging.Example.dll"), "hello", "1" },
+                ArgumentList = { Path.Combine(program, "Jaltelio.Common.Utils.Logging.Example.dll"), "hello", "1" },
                 RedirectStandardOutput = true,
             };
             start.Environment["XDG_CONFIG_HOME"] = home;
@@ -44,8 +54,8 @@ namespace Jaltelio.Common.Utils.Logging.Tests
             example.WaitForExit();
 
             Assert.Equal(0, example.ExitCode);
-            Assert.EndsWith("/logs/" + expectedFile, output);
-            Assert.Contains("|INFO|1|hello", File.ReadAllText(output.Substring(2)));
+            Assert.EndsWith(expectedFile, output);
+            Assert.Contains("|INFO|1|hello", File.ReadAllText(Path.Combine(program, output.Substring(2))));
         }
 
         [Fact]
@@ -85,6 +95,17 @@ namespace Jaltelio.Common.Utils.Logging.Tests
             string path = NLogHelper.GetPath(logger);
             Assert.Equal(Path.Combine(AppContext.BaseDirectory, "logs", "Meter_SlotT1.log"), Path.GetFullPath(path));
             Assert.Contains("through the buffer", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void CreateOrGetMultiLoggerClonesATemplateWithoutArchiveName()
+        {
+            Config.AddTarget("NoArchiveBase", new FileTarget("NoArchiveBase") { FileName = "NoArchive_BASE.log" });
+
+            ILogger logger = NLogHelper.CreateOrGetMultiLogger("A1", "Slot", "NoArchive");
+
+            Assert.Equal("NoArchive_SlotA1.log", NLogHelper.GetPath(logger));
+            Assert.Null(((FileTarget)Config.FindTargetByName("A1")).ArchiveFileName);
         }
 
         [Fact]
