@@ -30,9 +30,9 @@ namespace Jaltelio.Common.Utils.Logging.Tests
             if (!programCopy)
             {
                 program = Directory.CreateTempSubdirectory().FullName;
-                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "Jaltelio.Common.Utils.Logging*").Append("NLog.dll"))
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "Jaltelio.Common.Utils.Logging*").Append(Path.Combine(AppContext.BaseDirectory, "NLog.dll")))
                 {
-                    File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(program, Path.GetFileName(file)));
+                    File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
                 }
             }
             if (settingsCopy != null)
