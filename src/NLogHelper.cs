@@ -173,19 +173,17 @@ namespace Jaltelio.Common.Utils.Logging
 
                     // Buffering settings are copied from the template wrapper and the new file
                     // target is wrapped the same way, so the slot buffers like its template.
-                    if (target is BufferingTargetWrapper)
+                    if (target is BufferingTargetWrapper wrapped)
                     {
-                        BufferingTargetWrapper wrapped = (BufferingTargetWrapper)target;
                         bTarget = new BufferingTargetWrapper(loggerName, auxTarget);
                         bTarget.SlidingTimeout = wrapped.SlidingTimeout;
                         bTarget.OptimizeBufferReuse = wrapped.OptimizeBufferReuse;
                         bTarget.FlushTimeout = wrapped.FlushTimeout;
                         bTarget.BufferSize = wrapped.BufferSize;
-                        target = ((BufferingTargetWrapper)target).WrappedTarget;
+                        target = wrapped.WrappedTarget;
                     }
-                    if(target is FileTarget)
+                    if (target is FileTarget fileTarget)
                     {
-                        FileTarget fileTarget = (FileTarget)target;
                         ((FileTarget)auxTarget).FileName = fileTarget.FileName.ToString().Replace("'", "").Replace("BASE", identText + loggerName.Replace("LedRawData", ""));
                         if (fileTarget.ArchiveFileName != null)
                         {
