@@ -160,11 +160,10 @@ namespace Jaltelio.Common.Utils.Logging
                 if (config.FindTargetByName( baseTarget) == null)
                 {
                     //create log file target with file name
-                    FileTarget fileTarget = new FileTarget(loggerName)
+                    auxTarget = new FileTarget(loggerName)
                     {
                         FileName = @"C:\GenesisLog\" + type + "_" + identText + ident + ".log"
                     };
-                    auxTarget = fileTarget;
                 }
                 else
                 {
