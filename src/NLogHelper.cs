@@ -92,7 +92,7 @@ namespace Jaltelio.Common.Utils.Logging
             string path = "";
             // Relies on the target having the same name as the logger, which is how
             // CreateOrGetMultiLogger registers them.
-            NLog.Targets.Target target = logger.Factory.Configuration.FindTargetByName(logger.Name);
+            Target target = logger.Factory.Configuration.FindTargetByName(logger.Name);
           
             if (target != null)
             {
@@ -102,7 +102,7 @@ namespace Jaltelio.Common.Utils.Logging
                 {
                     target = wrapper.WrappedTarget;
                 }
-                if (target is NLog.Targets.FileTarget fileTarget)
+                if (target is FileTarget fileTarget)
                 {
 
                     // The file name layout may contain date renderers, so it is rendered against
